@@ -40,7 +40,7 @@ namespace PictureDis
             }
         }
 
-        static void OpenUrl(string url)
+        internal static void OpenUrl(string url)
         {
             // Shell execute hands mailto and https to the default handler. Any failure is
             // swallowed, so a missing handler leaves the click with no effect.

@@ -77,7 +77,7 @@ class EditorForm : Form
 
     readonly Point? clipPos;   // where the floating copy lives
 
-    public EditorForm(Bitmap image, bool copiedToClipboard, Point? clipPosition)
+    public EditorForm(Bitmap image, bool copiedToClipboard = false, Point? clipPosition = null)
     {
         img = image; pictures.Add(img); clipPos = clipPosition;
         Text = "PictureDis – " + System.DateTime.Now.ToString("h:mm:ss tt");
