@@ -181,7 +181,8 @@ namespace PictureDis
                 Check(Near(r.GetPixel(50, 20), red) && Near(r.GetPixel(40, 80), red) && Near(r.GetPixel(50, 110), red) && Near(r.GetPixel(100, 40), red)
                     && Near(r.GetPixel(101, 100), red) && Near(r.GetPixel(210, 22), red), "pen, arrow, line, box, circle and number are drawn in red");
                 Check(hl.R > 200 && hl.G > 180 && hl.B > 80 && hl.B < 230, "the highlighter is yellow and see-through (" + hl + ")");
-                Check(blur.R > 40 && blur.R < 220 && blur.R == blur.G, "the stripes under Pixelate are averaged to grey (" + blur + ")");
+                Check(blur.R > 40 && blur.R < 220 && blur.R == blur.G && ed.ImageForTest.GetPixel(0, 0).ToArgb() == Color.White.ToArgb(),
+                    "the stripes under Pixelate are averaged to grey (" + blur + ") and the picture itself is left alone");
                 Check(r.GetPixel(230, 165).ToArgb() == Color.Black.ToArgb(), "the redaction is solid black");
             }
 
