@@ -27,8 +27,6 @@ namespace PictureDis
             TopMost = true;
             StartPosition = FormStartPosition.Manual;
             BackColor = Ui.Accent;
-            Text = "PictureDis clip";
-            MinimumSize = Size.Empty;
             Bounds = new Rectangle(location.X - gap, location.Y - gap, img.Width + gap * 2, img.Height + gap * 2);
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint, true);
 
@@ -144,20 +142,13 @@ namespace PictureDis
             if (hidden.Count == 0) return;
             ClipForm c = hidden[hidden.Count - 1];
             hidden.RemoveAt(hidden.Count - 1);
-            Restore(c);
+            c.Show();
         }
 
         public static void ShowAll()
         {
-            foreach (ClipForm c in hidden.ToList()) Restore(c);
+            foreach (ClipForm c in hidden) c.Show();
             hidden.Clear();
-        }
-
-        static void Restore(ClipForm c)
-        {
-            Point at = c.Location;
-            c.Show();
-            c.Location = at;
         }
 
         public static void HideAll()
