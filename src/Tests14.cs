@@ -121,7 +121,7 @@ namespace PictureDis {
     "$sig='[DllImport(\"user32.dll\")] public static extern bool OpenClipboard(IntPtr h); [DllImport(\"user32.dll\")] public static extern bool CloseClipboard();';" +
     "Add-Type -MemberDefinition $sig -Name C -Namespace W;" +
     "$f=New-Object System.Windows.Forms.Form;" +
-    "if([W.C]::OpenClipboard($f.Handle)){ New-Item -ItemType File '" + holder + "' | Out-Null; Start-Sleep -Seconds 6; [W.C]::CloseClipboard() | Out-Null }";
+    "if([W.C]::OpenClipboard($f.Handle)){ New-Item -ItemType File '" + holder.Replace("'", "''") + "' | Out-Null; Start-Sleep -Seconds 6; [W.C]::CloseClipboard() | Out-Null }";
    // -EncodedCommand takes Base64 of UTF-16LE text, so Encoding.Unicode is required. It also
    // avoids quoting the script's nested quotes on the command line.
    var psi = new ProcessStartInfo("powershell.exe", "-NoProfile -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script)));
